@@ -261,6 +261,96 @@ namespace Spanreed
             this.Invalidate();
         }
 
+        /// <summary>
+        /// The window's whole drawing, run on every repaint of the SkiaSharp view: the level bars
+        /// with their glow, the pill's border, and the warning, discard or success glow.
+        /// </summary>
+        private void SkiaView_PaintSurface(object sender, SKPaintSurfaceEventArgs e)
+        {
+            var theme = ThemeColors.Themes[currentTheme];
+            SKCanvas canvas = e.Surface.Canvas;
+            canvas.Clear(theme.backgroundColor);
+
+            float width = e.Info.Width;
+            float height = e.Info.Height;
+
+            // The discard and success animations set the intensity themselves. Otherwise it moves
+            // one step a frame toward full while the mic seems dead, and back toward none.
+            if (!isShowingDiscardAnimation && !isShowingSuccessAnimation)
+            {
+                float target = isShowingWarningGlow ? 1f : 0f;
+                warningGlowIntensity += Math.Max(-GLOW_SPEED, Math.Min(GLOW_SPEED, target - warningGlowIntensity));
+            }
+
+            // The bars share the area inside the margin, scaled and centred, one slot each; the
+            // oldest level is drawn on the left.
+            float contentWidth = (width - 2 * MARGIN) * CONTENT_SCALE;
+            float contentHeight = (height - 2 * MARGIN) * CONTENT_SCALE;
+            float left = (width - contentWidth) / 2;
+            float top = (height - contentHeight) / 2;
+            float slotWidth = contentWidth / BAR_COUNT;
+            float barWidth = slotWidth * 0.6f;
+            var gradientStart = new SKPoint(0, top);
+            var gradientEnd = new SKPoint(0, top + contentHeight);
+
+            using (var outerGlowPaint = new SKPaint { IsAntialias = true })
+            using (var innerGlowPaint = new SKPaint { IsAntialias = true })
+            using (var barPaint = new SKPaint { IsAntialias = true })
+            {
+                var glowColors = new[] { theme.glowStart, theme.glowEnd };
+                outerGlowPaint.Shader = SKShader.CreateLinearGradient(gradientStart, gradientEnd, glowColors, null, SKShaderTileMode.Clamp);
+                outerGlowPaint.Color = SKColors.White.WithAlpha((byte)(255 * OUTER_GLOW_OPACITY));
+                outerGlowPaint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, slotWidth);
+                innerGlowPaint.Shader = SKShader.CreateLinearGradient(gradientStart, gradientEnd, glowColors, null, SKShaderTileMode.Clamp);
+                innerGlowPaint.Color = SKColors.White.WithAlpha((byte)(255 * INNER_GLOW_OPACITY));
+                innerGlowPaint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, slotWidth / 2);
+                barPaint.Shader = SKShader.CreateLinearGradient(gradientStart, gradientEnd, theme.barGradient, null, SKShaderTileMode.Clamp);
+                barPaint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, SMOOTHING);
+
+                int index = 0;
+                foreach (float level in audioLevels)
+                {
+                    float barHeight = Math.Min(1f, Math.Max(0f, level)) * contentHeight;
+                    float x = left + index * slotWidth + (slotWidth - barWidth) / 2;
+                    index++;
+                    if (barHeight < 0.5f)
+                    {
+                        continue;
+                    }
+                    var bar = new SKRect(x, (height - barHeight) / 2, x + barWidth, (height + barHeight) / 2);
+                    float radius = barWidth / 2;
+                    canvas.DrawRoundRect(SKRect.Inflate(bar, slotWidth / 2, slotWidth / 2), radius, radius, outerGlowPaint);
+                    canvas.DrawRoundRect(bar, radius, radius, innerGlowPaint);
+                    canvas.DrawRoundRect(bar, radius, radius, barPaint);
+                }
+            }
+
+            // The border follows the pill BORDER_OFFSET inside the window's edge, with a blurred
+            // copy beneath the sharp line.
+            var pill = new SKRect(BORDER_OFFSET, BORDER_OFFSET, width - BORDER_OFFSET, height - BORDER_OFFSET);
+            float pillRadius = pill.Height / 2;
+            using (var borderPaint = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = BORDER_WIDTH })
+            {
+                if (warningGlowIntensity > 0)
+                {
+                    SKColor glowColor = isShowingDiscardAnimation ? DISCARD_GLOW_COLOR :
+                                        isShowingSuccessAnimation ? currentBorderColor :
+                                        WARNING_GLOW_COLOR;
+                    borderPaint.Color = glowColor.WithAlpha((byte)(255 * warningGlowIntensity));
+                    borderPaint.StrokeWidth = BORDER_GLOW;
+                    borderPaint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, BORDER_GLOW / 2);
+                    canvas.DrawRoundRect(pill, pillRadius, pillRadius, borderPaint);
+                    borderPaint.StrokeWidth = BORDER_WIDTH;
+                }
+
+                borderPaint.Color = currentBorderColor;
+                borderPaint.MaskFilter = SKMaskFilter.CreateBlur(SKBlurStyle.Normal, BORDER_GLOW / 2);
+                canvas.DrawRoundRect(pill, pillRadius, pillRadius, borderPaint);
+                borderPaint.MaskFilter = null;
+                canvas.DrawRoundRect(pill, pillRadius, pillRadius, borderPaint);
+            }
+        }
+
         // Override OnMouseDown to ensure it's properly hooked up
         protected override void OnMouseDown(MouseEventArgs e)
         {
