@@ -141,6 +141,29 @@ namespace Spanreed.Tests
             Assert.True(task.Wait(60000), "The UI thread did not finish");
         }
 
+        /// <summary>
+        /// The X clipboard's text, read by another client as a paste would.
+        /// </summary>
+        public static string Clipboard(string replacement = null)
+        {
+            var xclip = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip",
+                replacement == null ? "-o -selection clipboard" : "-i -selection clipboard")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = replacement != null,
+                RedirectStandardOutput = replacement == null
+            });
+            if (replacement != null)
+            {
+                xclip.StandardInput.Write(replacement);
+                xclip.StandardInput.Close();
+                return replacement;
+            }
+            string text = xclip.StandardOutput.ReadToEnd();
+            xclip.WaitForExit();
+            return text;
+        }
+
         public static void WaitFor(Func<bool> condition, string what, int timeoutMs = 20000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
@@ -151,19 +174,17 @@ namespace Spanreed.Tests
             }
         }
 
+        /// <summary>
+        /// A private field's value; target is the object, or the type for a static field.
+        /// </summary>
         public static T Get<T>(object target, string name)
         {
-            return (T)target.GetType().GetField(name, ANY).GetValue(target);
+            return (T)((target as Type) ?? target.GetType()).GetField(name, ANY).GetValue(target is Type ? null : target);
         }
 
         public static void Set(object target, string name, object value)
         {
-            target.GetType().GetField(name, ANY).SetValue(target, value);
-        }
-
-        public static void SetStatic(Type type, string name, object value)
-        {
-            type.GetField(name, ANY).SetValue(null, value);
+            ((target as Type) ?? target.GetType()).GetField(name, ANY).SetValue(target is Type ? null : target, value);
         }
 
         private static void Watch()
@@ -235,11 +256,43 @@ namespace Spanreed.Tests
             return new App(form, run);
         }
 
+        /// <summary>
+        /// Starts Spanreed with config.json set to config and a WAV device playing a loud tone.
+        /// </summary>
+        public static App Start(Form1.AppConfig config)
+        {
+            Environment.SetEnvironmentVariable("WAVEIN_DEVICES", Ui.WriteWav("tone", 10, 0.8f));
+            Ui.WriteConfig(Ui.NewConfigHome(), config);
+            return Start();
+        }
+
         public bool IsRecording => Ui.Get<bool>(Form, "isRecording");
 
         public bool IsBusy => Ui.Get<bool>(Form, "isRecording") || Ui.Get<bool>(Form, "isRecordingProcessed");
 
         public string TempWavPath => Ui.Get<string>(Form, "tempWavPath");
+
+        public long RecordedBytes
+        {
+            get
+            {
+                string path = TempWavPath;
+                return path != null && File.Exists(path) ? new FileInfo(path).Length : 0;
+            }
+        }
+
+        /// <summary>
+        /// Records a little over a second with the start/stop hot key and waits for its processing.
+        /// </summary>
+        public void Record()
+        {
+            string previous = TempWavPath;
+            Hotkey(START_STOP);
+            // 44.1 kHz 16-bit mono is 88200 bytes a second, past the 44-byte header.
+            Ui.WaitFor(() => TempWavPath != previous && RecordedBytes > 44 + 88200, "a second of audio");
+            Hotkey(START_STOP);
+            Ui.WaitFor(() => !IsBusy, "the processing");
+        }
 
         /// <summary>
         /// Posts WM_HOTKEY with the hot key's id to Form1's window, as the user32 stand-in does.

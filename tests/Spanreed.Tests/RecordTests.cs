@@ -8,29 +8,16 @@ namespace Spanreed.Tests
 {
     public class RecordTests
     {
-        private static App StartWithMicrophone(FakeServer server, double seconds)
-        {
-            Environment.SetEnvironmentVariable("WAVEIN_DEVICES", Ui.WriteWav("tone", seconds, 0.8f));
-            Ui.WriteConfig(Ui.NewConfigHome(), new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url });
-            return App.Start();
-        }
-
-        private static long RecordedBytes(App app)
-        {
-            string path = app.TempWavPath;
-            return path != null && File.Exists(path) ? new FileInfo(path).Length : 0;
-        }
-
         [Fact]
         public void TheStartHotKeyRecordsTheMicrophoneAndShowsItsLevels()
         {
             using (var server = new FakeServer())
-            using (App app = StartWithMicrophone(server, 5))
+            using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url }))
             {
                 app.Hotkey(App.START_STOP);
 
                 // 44.1 kHz 16-bit mono is 88200 bytes a second, past the 44-byte header.
-                Ui.WaitFor(() => RecordedBytes(app) > 44 + 88200 / 2, "half a second of audio");
+                Ui.WaitFor(() => app.RecordedBytes > 44 + 88200 / 2, "half a second of audio");
                 var window = Ui.Get<WaveFormWindow>(app.Form, "waveFormWindow");
                 float loudest = (float)window.Invoke(new Func<float>(() => Ui.Get<Queue<float>>(window, "audioLevels").Max()));
                 Assert.True(window.Visible);
@@ -46,12 +33,12 @@ namespace Spanreed.Tests
         public void DiscardAndExitDeleteTheRecordingSendNothingAndLetTheNextStartWork()
         {
             using (var server = new FakeServer())
-            using (App app = StartWithMicrophone(server, 5))
+            using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url }))
             {
                 foreach (int hotkey in new[] { App.DISCARD, App.EXIT })
                 {
                     app.Hotkey(App.START_STOP);
-                    Ui.WaitFor(() => RecordedBytes(app) > 44, "recording");
+                    Ui.WaitFor(() => app.RecordedBytes > 44, "recording");
                     string wav = app.TempWavPath;
 
                     app.Hotkey(hotkey);
@@ -65,11 +52,11 @@ namespace Spanreed.Tests
         [Fact]
         public void ARecordingStopsByItselfAtTheLongestDuration()
         {
-            Ui.SetStatic(typeof(Form1), "MAX_RECORD_DURATION_MS", 600);
+            Ui.Set(typeof(Form1), "MAX_RECORD_DURATION_MS", 600);
             try
             {
                 using (var server = new FakeServer())
-                using (App app = StartWithMicrophone(server, 5))
+                using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url }))
                 {
                     app.Hotkey(App.START_STOP);
                     Ui.WaitFor(() => app.IsRecording, "the start");
@@ -79,7 +66,7 @@ namespace Spanreed.Tests
             }
             finally
             {
-                Ui.SetStatic(typeof(Form1), "MAX_RECORD_DURATION_MS", 600000);
+                Ui.Set(typeof(Form1), "MAX_RECORD_DURATION_MS", 600000);
             }
         }
     }

@@ -42,13 +42,16 @@ namespace Spanreed.Tests
         public void ASecondStartWhileTheMutexIsHeldShowsTheNoticeAndReturns()
         {
             Ui.NewConfigHome();
-            MethodInfo main = typeof(Form1).Assembly.GetType("Spanreed.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            Type program = typeof(Form1).Assembly.GetType("Spanreed.Program");
 
             using (var mutex = new Mutex(true, "SpanreedApplicationMutex"))
             {
-                Assert.True(Ui.Start(() => main.Invoke(null, null)).Wait(20000));
+                Assert.True(Ui.Start(() => program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null)).Wait(20000));
                 mutex.ReleaseMutex();
             }
+            // The second launch's handle would end with its process; here it is closed by hand so
+            // that later starts create the mutex anew.
+            Ui.Get<Mutex>(program, "mutex").Close();
 
             Assert.Equal(new[] { "Application Running: Another instance of Spanreed is already running." }, Ui.Dialogs);
         }
