@@ -3,27 +3,9 @@
  * It holds only what NAudio's Mp3FileReader calls to open an MP3 and read its length:
  * acmFormatSuggest, acmStreamOpen, acmStreamSize and acmStreamClose. It decodes nothing.
  */
-#include <stdint.h>
 #include <stdlib.h>
 
-#define MMSYSERR_NOERROR 0
-#define MMSYSERR_INVALHANDLE 5
-#define MMSYSERR_NOMEM 7
-#define MMSYSERR_INVALPARAM 11
-#define WAVE_FORMAT_PCM 1
-
-#pragma pack(push, 1)
-typedef struct
-{
-    uint16_t wFormatTag;
-    uint16_t nChannels;
-    uint32_t nSamplesPerSec;
-    uint32_t nAvgBytesPerSec;
-    uint16_t nBlockAlign;
-    uint16_t wBitsPerSample;
-    uint16_t cbSize;
-} WAVEFORMATEX;
-#pragma pack(pop)
+#include "mmsystem.h"
 
 typedef struct
 {

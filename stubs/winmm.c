@@ -19,13 +19,8 @@
 #include <string.h>
 #include <time.h>
 
-#define MMSYSERR_NOERROR 0
-#define MMSYSERR_ERROR 1
-#define MMSYSERR_BADDEVICEID 2
-#define MMSYSERR_INVALHANDLE 5
-#define MMSYSERR_NOMEM 7
-#define MMSYSERR_INVALFLAG 10
-#define MMSYSERR_INVALPARAM 11
+#include "mmsystem.h"
+
 #define WAVERR_BADFORMAT 32
 #define WAVERR_STILLPLAYING 33
 #define WAVERR_UNPREPARED 34
@@ -44,17 +39,6 @@
 #define SILENCE_DEVICE "Microphone"
 
 #pragma pack(push, 1)
-typedef struct
-{
-    uint16_t wFormatTag;
-    uint16_t nChannels;
-    uint32_t nSamplesPerSec;
-    uint32_t nAvgBytesPerSec;
-    uint16_t nBlockAlign;
-    uint16_t wBitsPerSample;
-    uint16_t cbSize;
-} WAVEFORMATEX;
-
 typedef struct
 {
     uint16_t wMid;
@@ -167,7 +151,7 @@ static int load_wav(const char *path, WAVEFORMATEX *format, unsigned char **data
             *data = malloc(*length + 1);
             memcpy(*data, bytes + at + 8, *length);
             free(bytes);
-            return format->wFormatTag == 1 && format->wBitsPerSample == 16 ? MMSYSERR_NOERROR : WAVERR_BADFORMAT;
+            return format->wFormatTag == WAVE_FORMAT_PCM && format->wBitsPerSample == 16 ? MMSYSERR_NOERROR : WAVERR_BADFORMAT;
         }
         at += 8 + chunk + (chunk & 1);
     }
@@ -296,7 +280,7 @@ int waveInOpen(void **handle, uintptr_t id, const WAVEFORMATEX *format, void *ca
         return MMSYSERR_INVALFLAG;
     if (find_device(id, buffer, sizeof(buffer), &path) != 0)
         return MMSYSERR_BADDEVICEID;
-    if (format->wFormatTag != 1 || format->wBitsPerSample != 16 || format->nAvgBytesPerSec == 0)
+    if (format->wFormatTag != WAVE_FORMAT_PCM || format->wBitsPerSample != 16 || format->nAvgBytesPerSec == 0)
         return WAVERR_BADFORMAT;
     unsigned char *data = NULL;
     size_t length = 0;
