@@ -48,7 +48,8 @@ namespace Spanreed.Tests
 
                 history = History();
                 Assert.Equal("second words", history[3]);
-                Assert.Equal(Math.Round(first + Seconds(history[2]), 1), Seconds(history[0]));
+                // Each figure is rounded to a tenth on its own.
+                Assert.InRange(Seconds(history[0]) - first - Seconds(history[2]), -0.15, 0.15);
                 Assert.Contains("first words", history.Skip(4));
             }
         }
