@@ -187,25 +187,29 @@ namespace Spanreed.Tests
             ((target as Type) ?? target.GetType()).GetField(name, ANY).SetValue(target is Type ? null : target, value);
         }
 
+        /// <summary>
+        /// Every form that has a window. Mono lists a form in OpenForms only once it is activated,
+        /// so this goes through the windows that Mono's X11 driver knows.
+        /// </summary>
+        public static Form[] Forms()
+        {
+            var windows = Get<System.Collections.Hashtable>(typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd"), "windows");
+            lock (windows)
+            {
+                return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<Form>().Distinct().ToArray();
+            }
+        }
+
         private static void Watch()
         {
             while (true)
             {
                 Thread.Sleep(50);
-                Form[] forms;
-                try
-                {
-                    forms = Application.OpenForms.Cast<Form>().ToArray();
-                }
-                catch (Exception)
-                {
-                    continue;
-                }
-                foreach (Form form in forms)
+                foreach (Form form in Forms())
                 {
                     // A dialog that is still open a second after its answer (one that opened a
                     // message box while loading) is answered again.
-                    if (form is Form1 || form is WaveFormWindow || form.IsDisposed || !form.Visible ||
+                    if (!form.Modal || form.IsDisposed || !form.Visible ||
                         answered.TryGetValue(form, out DateTime last) && DateTime.Now - last < TimeSpan.FromSeconds(1))
                     {
                         continue;
@@ -251,9 +255,17 @@ namespace Spanreed.Tests
             MethodInfo main = typeof(Form1).Assembly.GetType("Spanreed.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             Task run = Ui.Start(() => main.Invoke(null, null));
             Form1 form = null;
-            Ui.WaitFor(() => (form = Application.OpenForms.OfType<Form1>().FirstOrDefault(f => !f.IsDisposed && Ui.Get<object>(f, "animationTimer") != null)) != null, "Form1");
+            Ui.WaitFor(() => (form = Find()) != null, "Form1");
             form.Invoke(new Action(() => { }));
             return new App(form, run);
+        }
+
+        /// <summary>
+        /// The Form1 whose construction has finished.
+        /// </summary>
+        private static Form1 Find()
+        {
+            return Ui.Forms().OfType<Form1>().FirstOrDefault(f => !f.IsDisposed && Ui.Get<object>(f, "animationTimer") != null);
         }
 
         /// <summary>
@@ -334,7 +346,7 @@ namespace Spanreed.Tests
 
         public void Dispose()
         {
-            Ui.WaitFor(() => !Ui.Get<bool>(Form, "isRecordingProcessed"), "processing to end");
+            Ui.WaitFor(() => !IsBusy, "the recording to end");
             Form.Invoke(new Action(() => Form.Close()));
             Assert.True(main.Wait(20000), "Program.Main did not return");
         }

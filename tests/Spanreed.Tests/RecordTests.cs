@@ -25,7 +25,6 @@ namespace Spanreed.Tests
                 Assert.True(app.IsRecording);
 
                 app.Hotkey(App.DISCARD);
-                Ui.WaitFor(() => !app.IsBusy, "the discard");
             }
         }
 
