@@ -14,7 +14,6 @@ using NAudio.Wave;
 using Newtonsoft.Json;
 using Xunit;
 
-
 namespace Spanreed.Tests
 {
     /// <summary>
@@ -233,7 +232,7 @@ namespace Spanreed.Tests
     }
 
     /// <summary>
-    /// Spanreed started through Program.Main on an STA thread, with its tray menu and hot keys.
+    /// Spanreed started through Program.Main on the UI thread, with its tray menu and hot keys.
     /// </summary>
     internal sealed class App : IDisposable
     {
@@ -319,17 +318,7 @@ namespace Spanreed.Tests
         /// </summary>
         public void Click(params string[] path)
         {
-            Form.Invoke(new Action(() =>
-            {
-                ToolStripItemCollection items = Ui.Get<NotifyIcon>(Form, "trayIcon").ContextMenuStrip.Items;
-                ToolStripItem item = null;
-                foreach (string text in path)
-                {
-                    item = items.Cast<ToolStripItem>().Single(i => i.Text == text);
-                    items = (item as ToolStripMenuItem)?.DropDownItems;
-                }
-                item.PerformClick();
-            }));
+            Form.Invoke(new Action(() => MenuItem(path).PerformClick()));
         }
 
         public ToolStripMenuItem MenuItem(params string[] path)
