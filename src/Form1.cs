@@ -550,7 +550,7 @@ namespace Spanreed
                     
                     waveIn.WaveFormat = new WaveFormat(44100, 1);
                     waveIn.DataAvailable += WaveIn_DataAvailable;
-                    waveIn.BufferMilliseconds = 50;
+                    waveIn.BufferMilliseconds = RECORD_BUFFER_SIZE_MS;
                     
                     // Must run before the title is set: SaveMicrophoneToConfig updates
                     // currentMicrophoneName, which the title reads.
@@ -588,7 +588,7 @@ namespace Spanreed
                     waveIn = new WaveInEvent();
                     waveIn.WaveFormat = new WaveFormat(44100, 1);
                     waveIn.DataAvailable += WaveIn_DataAvailable;
-                    waveIn.BufferMilliseconds = 50;
+                    waveIn.BufferMilliseconds = RECORD_BUFFER_SIZE_MS;
                     SaveMicrophoneToConfig(-1);
                 }
                 catch (Exception fallbackEx)

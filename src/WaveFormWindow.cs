@@ -334,7 +334,7 @@ namespace Spanreed
                 if (warningGlowIntensity > 0)
                 {
                     SKColor glowColor = isShowingDiscardAnimation ? DISCARD_GLOW_COLOR :
-                                        isShowingSuccessAnimation ? currentBorderColor :
+                                        currentBorderColor == SUCCESS_GLOW_COLOR ? currentBorderColor :
                                         WARNING_GLOW_COLOR;
                     borderPaint.Color = glowColor.WithAlpha((byte)(255 * warningGlowIntensity));
                     borderPaint.StrokeWidth = BORDER_GLOW;
@@ -413,6 +413,7 @@ namespace Spanreed
             isShowingWarningGlow = false;
             isShowingDiscardAnimation = false;
             warningGlowIntensity = 0f;
+            currentBorderColor = NORMAL_BORDER_COLOR;
             discardBlinkCount = 0;
             discardAnimationStart = null;
             audioHistory.Clear();

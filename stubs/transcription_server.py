@@ -28,7 +28,7 @@ def transcribe(audio):
             file.write(audio)
         kind = "wav" if audio[:4] == b"RIFF" else "mp3"
         subprocess.run(["sox", "-t", kind, source, "-r", "16000", "-c", "1", "-b", "16", converted],
-                       check=True, capture_output=True)
+                       check=True, capture_output=True, text=True)
         heard = subprocess.run(["pocketsphinx_continuous", "-infile", converted, "-logfn", os.devnull],
                                check=True, capture_output=True, text=True)
         return " ".join(line.strip() for line in heard.stdout.splitlines() if line.strip())

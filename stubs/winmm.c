@@ -27,7 +27,6 @@
 
 #define WAVE_MAPPER 0xFFFFFFFFu
 #define CALLBACK_TYPEMASK 0x70000u
-#define CALLBACK_NULL 0x00000u
 #define CALLBACK_EVENT 0x50000u
 
 #define WHDR_DONE 0x01u
@@ -175,7 +174,7 @@ static void set_event(void *event)
 static void *record_thread(void *arg)
 {
     WaveIn *wave = arg;
-    void *thread = wave->event != NULL ? mono_thread_attach(mono_get_root_domain()) : NULL;
+    void *thread = mono_thread_attach(mono_get_root_domain());
     struct timespec due;
     clock_gettime(CLOCK_MONOTONIC, &due);
     pthread_mutex_lock(&wave->lock);
@@ -200,16 +199,12 @@ static void *record_thread(void *arg)
         header->dwBytesRecorded = header->dwBufferLength;
         header->dwFlags = (header->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
         memmove(wave->queue, wave->queue + 1, --wave->queued * sizeof(WAVEHDR *));
-        if (wave->event != NULL)
-        {
-            pthread_mutex_unlock(&wave->lock);
-            set_event(wave->event);
-            pthread_mutex_lock(&wave->lock);
-        }
+        pthread_mutex_unlock(&wave->lock);
+        set_event(wave->event);
+        pthread_mutex_lock(&wave->lock);
     }
     pthread_mutex_unlock(&wave->lock);
-    if (thread != NULL)
-        mono_thread_detach(thread);
+    mono_thread_detach(thread);
     return NULL;
 }
 
@@ -236,7 +231,7 @@ static void stop(WaveIn *wave, int returnAll)
     wave->queued = 0;
     pthread_mutex_unlock(&wave->lock);
     /* The caller came through P/Invoke, so its thread is already known to Mono. */
-    if (returned > 0 && wave->event != NULL)
+    if (returned > 0)
         set_event(wave->event);
 }
 
@@ -265,8 +260,6 @@ int waveInGetDevCaps(uintptr_t id, WAVEINCAPSA *caps, uint32_t size)
         length = dot != NULL && dot != name ? (size_t)(dot - name) : strlen(name);
     }
     snprintf(caps->szPname, sizeof(caps->szPname), "%.*s", (int)length, name);
-    caps->dwFormats = 0xFFFFF;
-    caps->wChannels = 2;
     return MMSYSERR_NOERROR;
 }
 
@@ -276,7 +269,7 @@ int waveInOpen(void **handle, uintptr_t id, const WAVEFORMATEX *format, void *ca
     char *path;
     if (handle == NULL || format == NULL)
         return MMSYSERR_INVALPARAM;
-    if ((flags & CALLBACK_TYPEMASK) != CALLBACK_EVENT && (flags & CALLBACK_TYPEMASK) != CALLBACK_NULL)
+    if ((flags & CALLBACK_TYPEMASK) != CALLBACK_EVENT)
         return MMSYSERR_INVALFLAG;
     if (find_device(id, buffer, sizeof(buffer), &path) != 0)
         return MMSYSERR_BADDEVICEID;
@@ -306,7 +299,7 @@ int waveInOpen(void **handle, uintptr_t id, const WAVEFORMATEX *format, void *ca
     pthread_condattr_setclock(&attributes, CLOCK_MONOTONIC);
     pthread_cond_init(&wave->wake, &attributes);
     pthread_condattr_destroy(&attributes);
-    wave->event = (flags & CALLBACK_TYPEMASK) == CALLBACK_EVENT ? callback : NULL;
+    wave->event = callback;
     wave->data = data;
     wave->length = length;
     wave->bytesPerSec = format->nAvgBytesPerSec;

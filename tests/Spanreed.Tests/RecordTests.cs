@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using NAudio.Wave;
 using Xunit;
 
 namespace Spanreed.Tests
@@ -49,18 +50,32 @@ namespace Spanreed.Tests
         }
 
         [Fact]
-        public void ARecordingStopsByItselfAtTheLongestDuration()
+        public void ARecordingStopsByItselfAtTheLongestDurationAlsoAfterAMicrophoneIsChosen()
         {
-            Ui.Set(typeof(Form1), "MAX_RECORD_DURATION_MS", 600);
+            Ui.Set(typeof(Form1), "MAX_RECORD_DURATION_MS", 1500);
             try
             {
                 using (var server = new FakeServer())
                 using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url }))
                 {
-                    app.Hotkey(App.START_STOP);
-                    Ui.WaitFor(() => app.IsRecording, "the start");
-                    Ui.WaitFor(() => !app.IsBusy, "the stop");
-                    Assert.Equal(1, server.Count);
+                    foreach (bool chosen in new[] { false, true })
+                    {
+                        if (chosen)
+                        {
+                            app.Click("Select Microphone", "tone");
+                        }
+                        app.Hotkey(App.START_STOP);
+                        Ui.WaitFor(() => app.IsRecording, "the start");
+                        Ui.WaitFor(() => !app.IsBusy, "the stop");
+
+                        // The kept WAV holds the cap's 1.5 s: 88200 bytes a second at 44.1 kHz
+                        // 16-bit mono.
+                        using (var wav = new WaveFileReader(app.TempWavPath))
+                        {
+                            Assert.InRange(wav.Length / 88200.0, 1.2, 1.8);
+                        }
+                    }
+                    Assert.Equal(2, server.Count);
                 }
             }
             finally

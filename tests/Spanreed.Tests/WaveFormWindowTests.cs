@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Spanreed.Tests
@@ -35,6 +36,20 @@ namespace Spanreed.Tests
                 {
                     Color pixel = bitmap.GetPixel(x, y);
                     count += pixel.R - pixel.B > 80 && pixel.G > pixel.B ? 1 : 0;
+                }
+            }
+            return count;
+        }
+
+        private static int BluePixels(Bitmap bitmap)
+        {
+            int count = 0;
+            for (int x = 0; x < bitmap.Width; x++)
+            {
+                for (int y = 0; y < bitmap.Height; y++)
+                {
+                    Color pixel = bitmap.GetPixel(x, y);
+                    count += pixel.B - pixel.R > 80 ? 1 : 0;
                 }
             }
             return count;
@@ -92,6 +107,36 @@ namespace Spanreed.Tests
 
             Assert.Equal(0, before);
             Assert.True(after > 100, $"{after} amber pixels");
+        }
+
+        [Fact]
+        public void ASuccessFadesOutBlueAndTheResetBringsBackTheNormalBorder()
+        {
+            int amber = -1, blue = 0, blueAfterReset = -1;
+            float glow = 0;
+            Ui.OnSta(() =>
+            {
+                using (var window = new WaveFormWindow())
+                {
+                    window.ShowSuccessAnimationAndClose();
+                    while (Ui.Get<bool>(window, "isShowingSuccessAnimation"))
+                    {
+                        Application.DoEvents();
+                    }
+                    Bitmap fading = Draw(window);
+                    glow = Ui.Get<float>(window, "warningGlowIntensity");
+                    amber = AmberPixels(fading);
+                    blue = BluePixels(fading);
+
+                    window.ResetWarningState();
+                    blueAfterReset = BluePixels(Draw(window));
+                }
+            });
+
+            Assert.True(glow > 0.5f, $"glow {glow}");
+            Assert.Equal(0, amber);
+            Assert.True(blue > 100, $"{blue} blue pixels");
+            Assert.Equal(0, blueAfterReset);
         }
 
         [Fact]
