@@ -50,15 +50,18 @@ namespace Spanreed
                         SizeMode = PictureBoxSizeMode.StretchImage
                     };
                     this.Controls.Add(picIcon);
+                    appIcon.Dispose();
                     // The 64 px icon plus a 10 px gap. A missing file adds nothing here, and a
-                    // failed load adds 10 in the catch.
+                    // failed load adds 10 in the catch. The form grows by the same amount.
                     currentY += 74;
+                    this.Height += 74;
                 }
             }
             catch
             {
                 // Continue without icon if loading fails
                 currentY += 10;
+                this.Height += 10;
             }
 
             // Program Name

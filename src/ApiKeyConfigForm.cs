@@ -352,8 +352,8 @@ namespace Spanreed
                         // still loads.
                         txtApiKey.Text = config.ApiKey ?? "";
                         txtLocalApiUrl.Text = config.LocalApiUrl ?? "http://localhost:8000";
-                        txtExternalApiUrl.Text = config.ExternalApiUrl ?? "http://example.com";
-                        txtExternalApiUsername.Text = config.ExternalApiUsername ?? "username";
+                        txtExternalApiUrl.Text = config.ExternalApiUrl ?? "https://transcribe.example:58911";
+                        txtExternalApiUsername.Text = config.ExternalApiUsername ?? "guestuser";
                         txtExternalApiPassword.Text = config.ExternalApiPassword ?? "";
 
                         // If both flags are true, External wins over Speaches.

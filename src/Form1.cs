@@ -58,8 +58,8 @@ namespace Spanreed
         private float lastPeakLevel = 0f;
         /// <summary>
         /// isRecording is true from the start hotkey until StopRecording or DiscardRecording
-        /// finishes. isRecordingProcessed is true only between the stop hotkey and the end of
-        /// StopRecording.
+        /// finishes. isRecordingProcessed is true only between the stop or discard hotkey and the
+        /// end of StopRecording or DiscardRecording.
         /// </summary>
         private bool isRecording = false;
         private bool isRecordingProcessed = false;
@@ -585,6 +585,7 @@ namespace Spanreed
                 try
                 {
                     currentMicrophoneIndex = -1;
+                    waveIn?.Dispose();
                     waveIn = new WaveInEvent();
                     waveIn.WaveFormat = new WaveFormat(44100, 1);
                     waveIn.DataAvailable += WaveIn_DataAvailable;
@@ -1070,6 +1071,10 @@ namespace Spanreed
         {
             try
             {
+                // Clears the Bearer header that the constructor or a remote upload left on the
+                // shared client.
+                ReloadConfiguration();
+
                 var config = JsonConvert.DeserializeObject<AppConfig>(File.ReadAllText(configPath));
                 if (string.IsNullOrEmpty(config?.LocalApiUrl))
                 {
@@ -1373,7 +1378,7 @@ namespace Spanreed
                 
                 int existingStartIndex = 0;
                 while (existingStartIndex < existingLines.Length && 
-                      (existingStartIndex == 0 || string.IsNullOrWhiteSpace(existingLines[existingStartIndex])))
+                      ((existingStartIndex == 0 && existingLines[0].StartsWith("Total Recording Time:")) || string.IsNullOrWhiteSpace(existingLines[existingStartIndex])))
                 {
                     existingStartIndex++;
                 }
@@ -1542,6 +1547,9 @@ namespace Spanreed
                     // begun. This keeps it from racing with transcription of the same file.
                     if (isRecording && !isRecordingProcessed)
                     {
+                        // Set here, on the UI thread, so a start/stop press during the discard
+                        // returns early instead of transcribing the discarded audio.
+                        isRecordingProcessed = true;
                         // Runs off the window procedure on a pool thread. DiscardRecording moves
                         // itself back onto the UI thread before touching any state.
                         Task.Run(async () => await DiscardRecording()).ConfigureAwait(false);
@@ -1568,7 +1576,11 @@ namespace Spanreed
                 {
                     isRecording = true;
                     StartRecording();
-                    animationTimer.Start();
+                    // StartRecording clears isRecording when the microphone cannot be opened.
+                    if (isRecording)
+                    {
+                        animationTimer.Start();
+                    }
                 }
                 else
                 {
@@ -1607,6 +1619,7 @@ namespace Spanreed
                 }
 
                 waveIn.StopRecording();
+                currentRecordLength = 0;
                 animationTimer.Stop();
 
                 if (waveFormWindow != null && !waveFormWindow.IsDisposed)

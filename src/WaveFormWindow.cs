@@ -140,7 +140,7 @@ namespace Spanreed
                     using (var g = Graphics.FromImage(bitmap))
                     {
                         g.Clear(Color.Black);
-                        g.FillPath(new SolidBrush(Color.White), path);
+                        g.FillPath(Brushes.White, path);
                     }
                     this.Region = new Region(path);
                 }

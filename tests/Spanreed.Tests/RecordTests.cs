@@ -30,7 +30,7 @@ namespace Spanreed.Tests
         }
 
         [Fact]
-        public void DiscardAndExitDeleteTheRecordingSendNothingAndLetTheNextStartWork()
+        public void DiscardAndExitDeleteTheRecordingSendNothingEvenWhenStartIsPressedDuringThemAndLetTheNextStartWork()
         {
             using (var server = new FakeServer())
             using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url }))
@@ -42,6 +42,8 @@ namespace Spanreed.Tests
                     string wav = app.TempWavPath;
 
                     app.Hotkey(hotkey);
+                    // A start/stop press during the discard's animation must not send the audio.
+                    app.Hotkey(App.START_STOP);
                     Ui.WaitFor(() => !app.IsBusy, "the discard");
                     Assert.False(File.Exists(wav));
                 }
@@ -50,7 +52,7 @@ namespace Spanreed.Tests
         }
 
         [Fact]
-        public void ARecordingStopsByItselfAtTheLongestDurationAlsoAfterAMicrophoneIsChosen()
+        public void ARecordingStopsByItselfAtTheLongestDurationAlsoAfterADiscardOrAMicrophoneIsChosen()
         {
             Ui.Set(typeof(Form1), "MAX_RECORD_DURATION_MS", 1500);
             try
@@ -58,6 +60,12 @@ namespace Spanreed.Tests
                 using (var server = new FakeServer())
                 using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url }))
                 {
+                    // A discarded second does not count toward the next recording's cap.
+                    app.Hotkey(App.START_STOP);
+                    Ui.WaitFor(() => app.RecordedBytes > 44 + 88200, "a second of audio");
+                    app.Hotkey(App.DISCARD);
+                    Ui.WaitFor(() => !app.IsBusy, "the discard");
+
                     foreach (bool chosen in new[] { false, true })
                     {
                         if (chosen)

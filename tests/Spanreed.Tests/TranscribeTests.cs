@@ -26,7 +26,8 @@ namespace Spanreed.Tests
         public void SpeachesGetsTheWavAndModelAndTheTextIsLoggedAndPasted()
         {
             using (var server = new FakeServer { Text = "first words" })
-            using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url, ModelSize = "small" }))
+            // The saved OpenAI key must not reach the local server.
+            using (App app = App.Start(new Form1.AppConfig { UseLocalApi = true, LocalApiUrl = server.Url, ModelSize = "small", ApiKey = "sk-test" }))
             {
                 app.Record();
 
