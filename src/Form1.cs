@@ -1452,10 +1452,10 @@ namespace Spanreed
             {
                 switch (mod.Trim().ToLower())
                 {
-                    case "control": modifiers |= 0x0002; break;
-                    case "alt": modifiers |= 0x0001; break;
-                    case "shift": modifiers |= 0x0004; break;
-                    case "win": modifiers |= 0x0008; break;
+                    case "control": modifiers |= NativeMethods.MOD_CONTROL; break;
+                    case "alt": modifiers |= NativeMethods.MOD_ALT; break;
+                    case "shift": modifiers |= NativeMethods.MOD_SHIFT; break;
+                    case "win": modifiers |= NativeMethods.MOD_WIN; break;
                 }
             }
 
@@ -1533,9 +1533,7 @@ namespace Spanreed
         /// </summary>
         protected override void WndProc(ref Message m)
         {
-            const int WM_HOTKEY = 0x0312;
-
-            if (m.Msg == WM_HOTKEY && hotkeysEnabled)
+            if (m.Msg == NativeMethods.WM_HOTKEY && hotkeysEnabled)
             {
                 if ((int)m.WParam == HOTKEY_ID)
                 {
@@ -1909,7 +1907,7 @@ namespace Spanreed
         }
 
         /// <summary>
-        /// The MOD_ values match the literals used in ParseHotkeyConfig.
+        /// ParseHotkeyConfig builds RegisterHotKey's modifiers from the MOD_ values.
         /// </summary>
         internal static class NativeMethods
         {
