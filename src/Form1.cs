@@ -1478,11 +1478,11 @@ namespace Spanreed
             {
                 bool anyKeyRegistered = false;
 
-                (uint modifiers, uint key) = ParseHotkeyConfig(hotkeyConfig.StartStop);
-                (uint modifiers2, uint key2) = ParseHotkeyConfig(hotkeyConfig.Discard);
-                (uint modifiers3, uint key3) = ParseHotkeyConfig(hotkeyConfig.Exit);
+                (uint startStopModifiers, uint startStopKey) = ParseHotkeyConfig(hotkeyConfig.StartStop);
+                (uint discardModifiers, uint discardKey) = ParseHotkeyConfig(hotkeyConfig.Discard);
+                (uint exitModifiers, uint exitKey) = ParseHotkeyConfig(hotkeyConfig.Exit);
 
-                if (NativeMethods.RegisterHotKey(Handle, HOTKEY_ID, modifiers, key))
+                if (NativeMethods.RegisterHotKey(Handle, HOTKEY_ID, startStopModifiers, startStopKey))
                 {
                     anyKeyRegistered = true;
                 }
@@ -1492,7 +1492,7 @@ namespace Spanreed
                         "Hot Key Registration Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
 
-                if (NativeMethods.RegisterHotKey(Handle, DISCARD_HOTKEY_ID, modifiers2, key2))
+                if (NativeMethods.RegisterHotKey(Handle, DISCARD_HOTKEY_ID, discardModifiers, discardKey))
                 {
                     anyKeyRegistered = true;
                 }
@@ -1502,7 +1502,7 @@ namespace Spanreed
                         "Hot Key Registration Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
 
-                if (NativeMethods.RegisterHotKey(Handle, ESCAPE_HOTKEY_ID, modifiers3, key3))
+                if (NativeMethods.RegisterHotKey(Handle, ESCAPE_HOTKEY_ID, exitModifiers, exitKey))
                 {
                     anyKeyRegistered = true;
                 }
