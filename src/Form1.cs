@@ -773,15 +773,13 @@ namespace Spanreed
                     var capability = WaveIn.GetCapabilities(i);
                     string name = capability.ProductName;
                     
-                    string displayName = name;
-                    
                     // An item is checked when its index matches or, for a non-default selection,
                     // when its name matches. Two devices with the same name are both checked.
                     bool isSelected = (currentMicrophoneIndex == i) || 
                         (currentMicrophoneIndex != -1 && 
                          string.Equals(currentMicrophoneName, name, StringComparison.OrdinalIgnoreCase));
                     
-                    var item = new ToolStripMenuItem(displayName)
+                    var item = new ToolStripMenuItem(name)
                     {
                         Checked = isSelected
                     };
@@ -902,7 +900,7 @@ namespace Spanreed
                         await waveFormWindow.ShowSuccessAnimationAndClose();
                     }
                     
-                    this.Text = $"Transcribing...";
+                    this.Text = "Transcribing...";
 
                     if (!disableTranscription)
                     {
@@ -1040,10 +1038,7 @@ namespace Spanreed
                 IntPtr hIcon = bitmap.GetHicon();
                 icon = Icon.FromHandle(hIcon);
                 
-                using (var tempIcon = icon)
-                {
-                    return new Icon(tempIcon, 16, 16);
-                }
+                return new Icon(icon, 16, 16);
             }
             catch (Exception ex)
             {

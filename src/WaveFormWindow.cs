@@ -135,15 +135,7 @@ namespace Spanreed
                 path.AddArc(WINDOW_WIDTH - WINDOW_HEIGHT, 0, WINDOW_HEIGHT, WINDOW_HEIGHT, 270, 180);
                 path.CloseFigure();
 
-                using (var bitmap = new Bitmap(WINDOW_WIDTH, WINDOW_HEIGHT))
-                {
-                    using (var g = Graphics.FromImage(bitmap))
-                    {
-                        g.Clear(Color.Black);
-                        g.FillPath(Brushes.White, path);
-                    }
-                    this.Region = new Region(path);
-                }
+                this.Region = new Region(path);
             }
 
             // Setup SkiaSharp view
